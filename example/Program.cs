@@ -1,5 +1,11 @@
 // The library's one example: runs one job of VidSafeProject.Utils a command.
 using VidSafeProject.Utils;
+using VidSafeProject.Utils.Host;
+
+if (args.FirstOrDefault() is "logs" or "open" or "reveal")
+{
+    MauiHost.Start();
+}
 
 switch (args.Length > 1 ? args[0] : null)
 {

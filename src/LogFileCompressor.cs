@@ -29,11 +29,7 @@ namespace VidSafeProject.Utils
         #region VidSafe Log2 Folders
         private readonly string _appDataPath = Microsoft.Maui.Storage.FileSystem.AppDataDirectory;
         private readonly string _additionalLiveClassesLogFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LiveClasses", "logs");
-        /// <summary>
-        /// Same path as the LiveClasses folder, so each file found there is listed twice and its
-        /// entry name appears twice in the zip.
-        /// </summary>
-        private readonly string _additionalVideoPlayerLogFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LiveClasses", "logs");
+        private readonly string _additionalVideoPlayerLogFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VideoPlayer", "logs");
         #endregion
 
         public LogFileCompressor()
@@ -198,10 +194,10 @@ namespace VidSafeProject.Utils
                     {
                         writer.Write(systemInfo);
                     }
-
-                    // Open the file location and highlight the file
-                    await OpenZipFile(tempZipPath);
                 }
+
+                // Open the file location and highlight the file
+                await OpenZipFile(tempZipPath);
             }
             catch (Exception e)
             {
@@ -267,15 +263,11 @@ namespace VidSafeProject.Utils
               $"---------------------------------";
         }
 
-        /// <summary>
-        /// The call below is not awaited, so its exceptions after the first await are not caught
-        /// here; the catch only sees synchronous failures.
-        /// </summary>
         private async Task OpenZipFile(string tempZipPath)
         {
             try
             {
-                OpenFolderAndHighlightFile(tempZipPath);
+                await OpenFolderAndHighlightFile(tempZipPath);
             }
             catch (Exception e)
             {

@@ -11,6 +11,7 @@ namespace VidSafeProject.Utils.Tests
         private static readonly string Home = Path.Combine(Path.GetTempPath(), $"utils_test_home_{Environment.ProcessId}");
         private static readonly string Documents = Path.Combine(Home, "Documents");
         private static readonly string LiveClassesLogs = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LiveClasses", "logs");
+        private static readonly string VideoPlayerLogs = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VideoPlayer", "logs");
 
         static LogFileCompressorTests()
         {
@@ -22,7 +23,7 @@ namespace VidSafeProject.Utils.Tests
 
         public LogFileCompressorTests()
         {
-            foreach (string folder in new[] { Home, LiveClassesLogs })
+            foreach (string folder in new[] { Home, LiveClassesLogs, VideoPlayerLogs })
             {
                 if (Directory.Exists(folder))
                 {
@@ -51,13 +52,14 @@ namespace VidSafeProject.Utils.Tests
             }
             WriteLog(FileSystem.AppDataDirectory, "other.log", DateTime.Now);
             WriteLog(LiveClassesLogs, "live.txt", DateTime.Now);
+            WriteLog(VideoPlayerLogs, "player.txt", DateTime.Now);
 
             string zipPath = await new LogFileCompressor().CompressAndSaveLatestLogsAndReturnPath("42");
 
             Assert.Matches($@"^{Documents}/log_42_\d{{4}}-\d\d-\d\d_\d\d\.\d\d\.\d\d\.zip$", zipPath);
             using ZipArchive zip = ZipFile.OpenRead(zipPath);
-            var expected = Enumerable.Range(2, 10).Select(i => $"app{i:00}.txt").Append("live.txt").Append("SystemInfo.txt");
-            Assert.Equal(expected.Order(), zip.Entries.Select(e => e.Name).Distinct().Order());
+            var expected = Enumerable.Range(2, 10).Select(i => $"app{i:00}.txt").Append("live.txt").Append("player.txt").Append("SystemInfo.txt");
+            Assert.Equal(expected.Order(), zip.Entries.Select(e => e.Name).Order());
             using var reader = new StreamReader(zip.GetEntry("SystemInfo.txt").Open());
             string systemInfo = reader.ReadToEnd();
             Assert.Contains("OS: Windows 10 Pro 22H2\r\n", systemInfo);

@@ -15,7 +15,7 @@ namespace VidSafeProject.Utils.Tests
 
         static LogFileCompressorTests()
         {
-            // Documents and the app data folder are found under HOME, so the tests keep them apart.
+            // Documents and the app data folder are found under HOME, so the tests give HOME a folder of their own.
             Environment.SetEnvironmentVariable("HOME", Home);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, ".local", "share"));
             MauiHost.Start();

@@ -19,10 +19,10 @@ namespace Microsoft.Win32
                     inKey = string.Equals(line[1..^1], keyName, StringComparison.OrdinalIgnoreCase);
                     keyFound |= inKey;
                 }
-                else if (inKey && line.StartsWith('"') && line.Contains("\"="))
+                else if (inKey && line.StartsWith('"'))
                 {
-                    int equals = line.IndexOf("\"=", StringComparison.Ordinal);
-                    if (string.Equals(line[1..equals], valueName, StringComparison.OrdinalIgnoreCase))
+                    int equals = line.IndexOf("\"=", 1, StringComparison.Ordinal);
+                    if (equals > 0 && string.Equals(line[1..equals], valueName, StringComparison.OrdinalIgnoreCase))
                     {
                         string value = line[(equals + 2)..];
                         return value.StartsWith('"') ? value.Trim('"').Replace("\\\"", "\"").Replace("\\\\", "\\") : value;

@@ -24,7 +24,7 @@ namespace VidSafeProject.Utils
                 {
                     // Up to 10 instances may share the name; a fresh instance per loop is needed
                     // because a disconnected server stream cannot accept again.
-                    using var server = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 10);
+                    using var server = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 10, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                     Console.WriteLine("Named Pipe Server started, waiting for connection...");
 
                     // Cancellation surfaces here as OperationCanceledException, ending the loop
@@ -33,9 +33,16 @@ namespace VidSafeProject.Utils
 
                     // The writer owns the server stream; both are disposed at the end of each
                     // iteration, closing the client's connection after one line.
-                    using var writer = new StreamWriter(server) { AutoFlush = true };
-                    await writer.WriteLineAsync(arguments);
-                    await server.FlushAsync();
+                    try
+                    {
+                        using var writer = new StreamWriter(server) { AutoFlush = true };
+                        await writer.WriteLineAsync(arguments);
+                        await server.FlushAsync();
+                    }
+                    catch (IOException)
+                    {
+                        // The client left before the line was written; the next one is still served.
+                    }
                 }
             }
             catch (OperationCanceledException)

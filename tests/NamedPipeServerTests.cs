@@ -13,6 +13,12 @@ namespace VidSafeProject.Utils.Tests
             var server = new NamedPipeServer(pipeName);
             Task serving = server.StartServerAsync("--open 42");
 
+            // A client that leaves before its line is written costs the later clients nothing.
+            using (var leaving = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut))
+            {
+                await leaving.ConnectAsync(5000);
+            }
+
             Assert.Equal("--open 42" + Environment.NewLine, await ReadAllFromPipe(pipeName));
             Assert.Equal("--open 42" + Environment.NewLine, await ReadAllFromPipe(pipeName));
 

@@ -65,7 +65,7 @@ namespace VidSafeProject.Utils
                     // thread after awaits.
                     await MainThread.InvokeOnMainThreadAsync(async () =>
                     {
-                        await (Shell.Current as Page).DisplayAlert("Information", "No Log files found", "OK");
+                        await Shell.Current.DisplayAlert("Information", "No Log files found", "OK");
                     });
                 }
                 return string.Empty;
@@ -124,7 +124,7 @@ namespace VidSafeProject.Utils
                 {
                     await MainThread.InvokeOnMainThreadAsync(async () =>
                     {
-                        await (Shell.Current as Page).DisplayAlert("Warning", e.Message, "OK");
+                        await Shell.Current.DisplayAlert("Warning", e.Message, "OK");
                     });
                     // In Silent mode the error is neither shown nor written to the console.
                     Console.WriteLine(e.Message);
@@ -156,7 +156,7 @@ namespace VidSafeProject.Utils
                 Console.WriteLine("No log files found.");
                     await MainThread.InvokeOnMainThreadAsync(async () =>
                     {
-                        await (Shell.Current as Page).DisplayAlert("Information", "No Log files found", "OK");
+                        await Shell.Current.DisplayAlert("Information", "No Log files found", "OK");
                     });
                 return;
             }
@@ -203,7 +203,7 @@ namespace VidSafeProject.Utils
             {
                 await MainThread.InvokeOnMainThreadAsync(async () =>
                 {
-                    await (Shell.Current as Page).DisplayAlert("Warning", e.Message, "OK");
+                    await Shell.Current.DisplayAlert("Warning", e.Message, "OK");
                 });
                 Console.WriteLine(e.Message);
             }
@@ -274,7 +274,7 @@ namespace VidSafeProject.Utils
                 Console.WriteLine(e.Message);
                 await MainThread.InvokeOnMainThreadAsync(async () =>
                 {
-                    await (Shell.Current as Page).DisplayAlert("Warning", e.Message, "OK");
+                    await Shell.Current.DisplayAlert("Warning", e.Message, "OK");
                 });
             }
         }
@@ -303,7 +303,7 @@ namespace VidSafeProject.Utils
             {
                 await MainThread.InvokeOnMainThreadAsync(async () =>
                 {
-                    await (Shell.Current as Page).DisplayAlert("Warning", e.Message, "OK");
+                    await Shell.Current.DisplayAlert("Warning", e.Message, "OK");
                 });
             }
         }

@@ -77,18 +77,18 @@ namespace VidSafeProject.Utils
             // Seconds in the name keep runs distinct, e.g. log_42_2024-03-05_14.07.09.zip; two
             // runs in the same second reuse the name.
             string zipName = $"log_{userId}_{DateTime.Now:yyyy-MM-dd_HH.mm.ss}.zip";
-            string tempZipPath = Path.Combine(documentsPath, zipName);
+            string zipPath = Path.Combine(documentsPath, zipName);
 
             try
             {
                 // ZipArchiveMode.Create needs a new file, so a same-second leftover is removed
                 // first.
-                if (File.Exists(tempZipPath))
+                if (File.Exists(zipPath))
                 {
-                    File.Delete(tempZipPath);
+                    File.Delete(zipPath);
                 }
 
-                using (ZipArchive zip = ZipFile.Open(tempZipPath, ZipArchiveMode.Create))
+                using (ZipArchive zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
                 {
                     foreach (var logFile in logFiles)
                     {
@@ -116,7 +116,7 @@ namespace VidSafeProject.Utils
                 }
                 // The using block has closed the archive here, so the zip is complete on disk when
                 // the path is returned.
-                return tempZipPath;
+                return zipPath;
             }
             catch (Exception e)
             {
@@ -164,16 +164,16 @@ namespace VidSafeProject.Utils
             string documentsPath = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
 
             string zipName = $"log_{userId}_{DateTime.Now:yyyy-MM-dd_HH.mm.ss}.zip";
-            string tempZipPath = Path.Combine(documentsPath, zipName);
+            string zipPath = Path.Combine(documentsPath, zipName);
 
             try
             {
-                if (File.Exists(tempZipPath))
+                if (File.Exists(zipPath))
                 {
-                    File.Delete(tempZipPath);
+                    File.Delete(zipPath);
                 }
 
-                using (ZipArchive zip = ZipFile.Open(tempZipPath, ZipArchiveMode.Create))
+                using (ZipArchive zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
                 {
                     foreach (var logFile in logFiles)
                     {
@@ -197,7 +197,7 @@ namespace VidSafeProject.Utils
                 }
 
                 // Open the file location and highlight the file
-                await OpenZipFile(tempZipPath);
+                await OpenZipFile(zipPath);
             }
             catch (Exception e)
             {
@@ -263,11 +263,11 @@ namespace VidSafeProject.Utils
               $"---------------------------------";
         }
 
-        private async Task OpenZipFile(string tempZipPath)
+        private async Task OpenZipFile(string zipPath)
         {
             try
             {
-                await OpenFolderAndHighlightFile(tempZipPath);
+                await OpenFolderAndHighlightFile(zipPath);
             }
             catch (Exception e)
             {

@@ -26,7 +26,7 @@ namespace VidSafeProject.Utils
             Normal,
             Silent
         }
-        #region VidSafe Log2 Folders
+        #region VidSafe Log Folders
         private readonly string _appDataPath = Microsoft.Maui.Storage.FileSystem.AppDataDirectory;
         private readonly string _additionalLiveClassesLogFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LiveClasses", "logs");
         private readonly string _additionalVideoPlayerLogFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VideoPlayer", "logs");
